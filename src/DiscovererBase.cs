@@ -136,13 +136,20 @@ namespace Evvovik.LoggingForwarderService
             {
                 using (var client = ClientFactory.CreateClient())
                 {
-                    // IPv4 loopback is tried first; IPv6 is tried only when IPv4 gave a
-                    // non-success status.
+                    // IPv4 loopback is tried first; IPv6 is tried when IPv4 gave a non-success
+                    // status or did not answer.
                     var urlBuilder = new UriBuilder(scheme, IPAddress.Loopback.ToString(), port, "/api/v2/logging/probe");
 
-                    using (var response = await client.GetAsync(urlBuilder.Uri, cancellationToken))
-                        if (response.IsSuccessStatusCode)
-                            return IPAddress.Loopback;
+                    try
+                    {
+                        using (var response = await client.GetAsync(urlBuilder.Uri, cancellationToken))
+                            if (response.IsSuccessStatusCode)
+                                return IPAddress.Loopback;
+                    }
+                    catch (HttpRequestException)
+                    {
+                        // nothing answers on IPv4
+                    }
 
                     // UriBuilder adds brackets around an IPv6 host, so the literal address yields
                     // a valid URL.
