@@ -6,11 +6,9 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
-using Evvovik.LoggingForwarderService;
 using Evvovik.Registration;
 using Evvovik.Web;
 
@@ -72,19 +70,18 @@ namespace Evvovik.LoggingForwarderService.Tests
         }
 
         [Theory]
-        [InlineData(true, "http://127.0.0.1:11022/api/v2/", true)]
-        [InlineData(false, "http://127.0.0.1:11021/api/v2/", false)]
-        public async Task SrsGivesARunningForwarderBeforeAMerelyRegisteredOne(bool secondRunning, string expected, bool expectedRunning)
+        [InlineData(true, "http://127.0.0.1:11022/api/v2/")]
+        [InlineData(false, "http://127.0.0.1:11021/api/v2/")]
+        public async Task SrsGivesARunningForwarderBeforeAMerelyRegisteredOne(bool secondRunning, string expected)
         {
             var network = new Network();
             network.Registrations("[{\"name\": \"a\", \"address\": \"http://127.0.0.1:11021/api/v2/\", \"running\": false}," +
                 $"{{\"name\": \"b\", \"address\": \"http://127.0.0.1:11022/api/v2/\", \"running\": {(secondRunning ? "true" : "false")}}}]");
-            network.Probe("127.0.0.1", 11015);
 
             var client = await Discoverer(network, ip: "127.0.0.1").GetLoggingForwarderService();
 
             Assert.Equal(new Uri(expected), client.Addresses.Single());
-            Assert.Equal(expectedRunning, client.Running);
+            Assert.Equal(secondRunning, client.Running);
             Assert.True(client.Registered);
         }
 
