@@ -32,12 +32,14 @@ try
 }
 catch (ArgumentException e)
 {
-    services.Dispose();
     Console.WriteLine(e.Message);
     return 1;
 }
-// Disposing flushes the console logger, so its lines come before the result.
-services.Dispose();
+finally
+{
+    // Disposing flushes the console logger, so its lines come before the result.
+    services.Dispose();
+}
 
 if (client == null)
 {
