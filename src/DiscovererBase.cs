@@ -160,9 +160,13 @@ namespace Evvovik.LoggingForwarderService
                             return IPAddress.IPv6Loopback;
                 }
             }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                throw;
+            }
             catch
             {
-                // probing may fail
+                // probing may fail; the caller's cancellation is passed on above
             }
             return null;
         }
