@@ -99,9 +99,9 @@ namespace Evvovik.LoggingForwarderService
 
             // All probes start at once and run in parallel, so the total wait is roughly the
             // slowest port, not the sum.
-            for (var probPort = startPort; probPort < maxPort; probPort++)
+            for (var probePort = startPort; probePort < maxPort; probePort++)
             {
-                var clientFromPort = ProbePort(scheme, probPort, apiKey, cancellationToken);
+                var clientFromPort = ProbePort(scheme, probePort, apiKey, cancellationToken);
                 clientList.Add(clientFromPort);
             }
             var clients = await Task.WhenAll(clientList);
