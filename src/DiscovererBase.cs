@@ -101,8 +101,7 @@ namespace Evvovik.LoggingForwarderService
             // slowest port, not the sum.
             for (var probePort = startPort; probePort < maxPort; probePort++)
             {
-                var clientFromPort = ProbePort(scheme, probePort, apiKey, cancellationToken);
-                clientList.Add(clientFromPort);
+                clientList.Add(ProbePort(scheme, probePort, apiKey, cancellationToken));
             }
             var clients = await Task.WhenAll(clientList);
             // Order follows the port list, so the lowest responding port wins even if a higher one
